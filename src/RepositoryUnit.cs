@@ -168,9 +168,11 @@ namespace RepositoryUnit {
 
 		public void Delete(TId id)
 		{
-			// The lookup goes through BuildQuery, so a WherePredicate can hide the record; a null
-			// result then reaches DeleteObject.
+			// The lookup goes through BuildQuery, so a WherePredicate can hide the record; a missing
+			// or hidden record is left alone and raises no event.
 			var obj = Get(id);
+			if (obj == null)
+				return;
 			ObjectContext.DeleteObject(obj);
 			ObjectContext.SaveChanges();
 			// Listeners are told only after SaveChanges succeeds, so a failed delete raises no
@@ -188,8 +190,9 @@ namespace RepositoryUnit {
 
 			var original = Get((TId)id);
 
-			// Returns null when a handler vetoes, leaving the stored record untouched.
-			if (OnEditing(original, objectToUpdate))
+			// Returns null when the record is missing or hidden, or a handler vetoes, leaving the
+			// stored record untouched.
+			if (original == null || OnEditing(original, objectToUpdate))
 				return null;
 
 			// Links are copied onto the tracked original before scalar values, because

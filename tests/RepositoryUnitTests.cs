@@ -192,16 +192,17 @@ public class RepositoryUnitTests
 	}
 
 	[Fact]
-	public void DeleteOfARowHiddenByWherePredicateThrowsAndKeepsIt()
+	public void DeleteAndEditOfARowHiddenByWherePredicateLeaveIt()
 	{
 		var staff = Seed();
 		var repository = Open();
 		var raised = false;
 		repository.Deleted += e => raised = true;
 		repository.WherePredicate = e => e.Name != "Bob";
-		Assert.Throws<ArgumentNullException>(() => repository.Delete(staff[1].Id));
+		repository.Delete(staff[1].Id);
+		Assert.Null(repository.Edit(new Employee { Id = staff[1].Id, Name = "Bo" }));
 		Assert.False(raised);
-		Assert.NotNull(Open().Get(staff[1].Id));
+		Assert.Equal("Bob", Open().Get(staff[1].Id).Name);
 	}
 
 	[Fact]
