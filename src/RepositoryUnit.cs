@@ -99,7 +99,7 @@ namespace RepositoryUnit {
 		{
 			// Exactly one context property must be an IQueryable of T; none or several make Single
 			// throw, so two sets of the same entity type cannot share this repository.
-			var p = (ObjectContext.GetType().GetProperties().Single(a => a.PropertyType.IsGenericType && typeof(IQueryable<>).MakeGenericType(typeof(T)).IsAssignableFrom(a.PropertyType)));
+			var p = ObjectContext.GetType().GetProperties().Single(a => a.PropertyType.IsGenericType && typeof(IQueryable<>).MakeGenericType(typeof(T)).IsAssignableFrom(a.PropertyType));
 			EntitySetName = p.Name;
 		}
 
