@@ -305,7 +305,7 @@ namespace RepositoryUnit {
 
 	public static class EntityHelper
 	{
-		public static void ApplyReferencePropertyChanges(this ObjectContext helper, IEntityWithRelationships oldEntity, IEntityWithRelationships newEntity)
+		public static void ApplyReferencePropertyChanges(this ObjectContext context, IEntityWithRelationships oldEntity, IEntityWithRelationships newEntity)
 		{
 			// Only single-valued references are carried over; collection ends are skipped.
 			foreach (var related in oldEntity.RelationshipManager.GetAllRelatedEnds())
